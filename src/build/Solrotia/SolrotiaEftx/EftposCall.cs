@@ -126,4 +126,13 @@ namespace Solrotia.SolrotiaEftX
 		}
 		public EftposCallSimple(SolrotiaEftposRequest request) : base(request) { }
 	}
+
+	/// <summary>
+	/// EFTPOS call for GetStatus, which the SKIDATA controller answers with a Status response.
+	/// </summary>
+	public class EftposCallGetStatus : EftposCallSimple
+	{
+		protected override string ResponseMessageType { get { return SolrotiaEftposResponseStatus.MessageType; } }
+		public EftposCallGetStatus(SolrotiaEftposRequest request) : base(request) { }
+	}
 }
