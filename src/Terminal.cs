@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Text;
 using SkiData.ElectronicPayment;
 using Solrotia.EntryExitServer;
 using Solrotia.SolrotiaEftX;
@@ -24,10 +25,16 @@ namespace Solrotia.SkidataTerminal
     /// </summary>
     public event SolrotiaEftXClient.SolrotiaEftposResponseHandler MessageReceived;
 
+    /// <summary>
+    /// Raised for every response from the Entry/Exit Server
+    /// </summary>
+    public event SolrotiaEESClient.SolrotiaEESResponseHandler EESResponseReceived;
+
     private Config _config = new Config();
     private ReceiptProcessing _receiptProcessing = new ReceiptProcessing();
     private SolrotiaEftXClient _eftXClient;
     private SolrotiaEESClient _eesClient;
+    private ulong _eesRequestId;
 
     /// <summary>
     /// Gets the terminal's settings.
@@ -54,6 +61,7 @@ namespace Solrotia.SkidataTerminal
       if (_config.UseEntryExitServer)
       {
         _eesClient = new SolrotiaEESClient(_config.EESEndpoint);
+        _eesClient.EventEESResponseReceived += onEESResponseReceived;
         _eesClient.Start();
       }
     }
@@ -174,6 +182,24 @@ namespace Solrotia.SkidataTerminal
       return _eftXClient.Send(request);
     }
 
+    /// <summary>
+    /// Looks a card up at the Entry/Exit Server by its card tokens; the response comes through EESResponseReceived.
+    /// </summary>
+    /// <returns>false when no Entry/Exit Server is configured or the request can't be sent.</returns>
+    public bool LookUpCard(SolrotiaEftposResponseGenCardToken token)
+    {
+      if (_eesClient == null)
+        return false;
+      CPOSCommServiceRequest request = new CPOSCommServiceRequest();
+      request.requestID = ++_eesRequestId;
+      request.token1 = tokenBytes(token.CardToken, out request.token1Length);
+      request.token2 = tokenBytes(token.PrevCardToken, out request.token2Length);
+      long.TryParse(token.CardTokenExpiry, out request.expiry1);
+      long.TryParse(token.PrevCardTokenExpiry, out request.expiry2);
+      uint.TryParse(token.CardSuffix, out request.actualCardSuffix);
+      return _eesClient.Send(EntryExitServerComm.encodeRequest(request));
+    }
+
     public void Dispose()
     {
       if (_eftXClient != null)
@@ -218,6 +244,21 @@ namespace Solrotia.SkidataTerminal
     {
       if (MessageReceived != null)
         MessageReceived(sender, response);
+    }
+
+    private void onEESResponseReceived(SolrotiaEESClient sender, CPOSCommServiceResponse response)
+    {
+      if (EESResponseReceived != null)
+        EESResponseReceived(sender, response);
+    }
+
+    // a token as the request's field: its ASCII bytes in the field's 128 bytes, and their count
+    private static byte[] tokenBytes(string token, out uint length)
+    {
+      byte[] bytes = Encoding.ASCII.GetBytes(token ?? "");
+      length = (uint)bytes.Length;
+      Array.Resize(ref bytes, 128);
+      return bytes;
     }
 
     private void onTrace(TraceLevel level, string format, params object[] args)

@@ -1,4 +1,3 @@
-using System;
 using System.Runtime.InteropServices;
 
 namespace Solrotia.EntryExitServer
@@ -28,6 +27,30 @@ namespace Solrotia.EntryExitServer
 			{
 				handle.Free();
 			}
+		}
+
+		/// <summary>
+		/// Encodes a request frame for the Entry/Exit Server
+		/// </summary>
+		/// <param name="request">
+		/// the request
+		/// </param>
+		/// <returns>
+		/// the request frame
+		/// </returns>
+		public static byte[] encodeRequest(CPOSCommServiceRequest request)
+		{
+			byte[] buffer = new byte[Marshal.SizeOf(typeof(CPOSCommServiceRequest))];
+			GCHandle handle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+			try
+			{
+				Marshal.StructureToPtr(request, handle.AddrOfPinnedObject(), false);
+			}
+			finally
+			{
+				handle.Free();
+			}
+			return buffer;
 		}
 	}
 }

@@ -2,6 +2,7 @@
 // installs it, prints its trace and the controller's messages, and runs typed commands, one a line.
 // Usage: SkidataHost [deviceId [deviceName]]
 using System;
+using System.Text;
 using SkiData.ElectronicPayment;
 using Solrotia.SkidataTerminal;
 using Solrotia.SolrotiaEftX.Messages;
@@ -11,7 +12,7 @@ namespace SkidataHost
   public class Program
   {
     private const string _commands = "commands: status, readcard, token, debit AMOUNT, credit AMOUNT, lasttxn, lastreceipt, cutover, "
-      + "idle LINE1 LINE2, button Ok|Cancel|Yes|No, set KEY VALUE, quit";
+      + "idle LINE1 LINE2, button Ok|Cancel|Yes|No, set KEY VALUE, ees, quit";
 
     // width of the host's receipt printer
     private const int _printerWidth = 30;
@@ -22,9 +23,12 @@ namespace SkidataHost
       {
         terminal.DoTrace += (level, format, values) => Console.WriteLine("trace {0}: {1}", level, string.Format(format, values));
         terminal.MessageReceived += (sender, message) => printMessage(message);
+        terminal.EESResponseReceived += (sender, response) => Console.WriteLine("ees: request {0} cardFound {1} card {2}", response.requestID,
+          response.cardFound, Encoding.ASCII.GetString(response.fakeCardNumber, 0, (int)Math.Min(response.fakeCardNumberLength, 20)));
         terminal.Install(args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "");
 
         SolrotiaMagneticTracks tracks = null;
+        SolrotiaEftposResponseGenCardToken token = null;
         string line;
         while ((line = Console.ReadLine()) != null)
         {
@@ -47,7 +51,7 @@ namespace SkidataHost
                 : string.Format("readcard: track1 '{0}' track2 '{1}' track3 '{2}'", tracks.Track1, tracks.Track2, tracks.Track3));
               break;
             case "token":
-              SolrotiaEftposResponseGenCardToken token = terminal.GenerateCardToken();
+              token = terminal.GenerateCardToken();
               Console.WriteLine(token == null ? "token: no answer" : string.Format("token: success {0} token {1} expiry {2} suffix {3} issuer {4}",
                 token.Success, token.CardToken, token.CardTokenExpiry, token.CardSuffix, token.CardIssuer));
               break;
@@ -87,6 +91,9 @@ namespace SkidataHost
                 Console.WriteLine("button: sent {0}", terminal.PressButton(button));
               else
                 Console.WriteLine("button: Ok, Cancel, Yes or No");
+              break;
+            case "ees":
+              Console.WriteLine(token == null ? "ees: no card token, run token first" : "ees: sent " + terminal.LookUpCard(token));
               break;
             case "set":
               terminal.SetParameter(new Parameter(words.Length > 1 ? words[1] : "", words.Length > 2 ? words[2] : ""));

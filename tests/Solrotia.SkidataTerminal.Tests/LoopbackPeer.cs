@@ -90,10 +90,17 @@ public class LoopbackPeer : IDisposable
     }
   }
 
-  public string NextRequest()
+  public byte[] NextFrame()
   {
     byte[] frame;
-    return Frames.TryTake(out frame, 5000) ? Encoding.ASCII.GetString(frame) : null;
+    Frames.TryTake(out frame, 5000);
+    return frame;
+  }
+
+  public string NextRequest()
+  {
+    byte[] frame = NextFrame();
+    return frame == null ? null : Encoding.ASCII.GetString(frame);
   }
 
   public void Close()
