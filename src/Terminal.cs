@@ -215,9 +215,14 @@ namespace Solrotia.SkidataTerminal
 
     private SolrotiaEftposResponse doCall(EftposCallSimple call)
     {
+      doCall((EftposCall)call);
+      return call.Response;
+    }
+
+    private void doCall(EftposCall call)
+    {
       SolrotiaEftXClient.CallResult result = _eftXClient.doCall(call);
       onTrace(TraceLevel.Info, "Solrotia.SkidataTerminal : {0} call result {1}", call.RequestMessageType, result);
-      return call.Response;
     }
 
     private SolrotiaEftposResponseTransaction doTransaction(SolrotiaEftposRequestTransaction request, SolrotiaMagneticTracks tracks, out Receipts receipts)
@@ -231,8 +236,7 @@ namespace Solrotia.SkidataTerminal
         request.ExpiryDate = SolrotiaMagneticTracks.ExpDateOverrideAsMMYY;
       }
       EftposCallTransaction call = new EftposCallTransaction(request);
-      SolrotiaEftXClient.CallResult result = _eftXClient.doCall(call);
-      onTrace(TraceLevel.Info, "Solrotia.SkidataTerminal : {0} call result {1}", call.RequestMessageType, result);
+      doCall(call);
 
       SolrotiaEftposResponseReceipt receipt = call.Receipt;
       receipts = _receiptProcessing.createReceipts(receipt == null ? null : receipt.Receipt, receipt == null ? 0 : receipt.Width,
