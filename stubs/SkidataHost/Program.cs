@@ -3,6 +3,7 @@
 // Usage: SkidataHost [deviceId [deviceName]]
 using System;
 using System.Text;
+using System.Threading;
 using SkiData.ElectronicPayment;
 using Solrotia.SkidataTerminal;
 using Solrotia.SolrotiaEftX.Messages;
@@ -23,8 +24,13 @@ namespace SkidataHost
       {
         terminal.DoTrace += (level, format, values) => Console.WriteLine("trace {0}: {1}", level, string.Format(format, values));
         terminal.MessageReceived += (sender, message) => printMessage(message);
-        terminal.EESResponseReceived += (sender, response) => Console.WriteLine("ees: request {0} cardFound {1} card {2}", response.requestID,
-          response.cardFound, Encoding.ASCII.GetString(response.fakeCardNumber, 0, (int)Math.Min(response.fakeCardNumberLength, 20)));
+        AutoResetEvent eesAnswered = new AutoResetEvent(false);
+        terminal.EESResponseReceived += (sender, response) =>
+        {
+          Console.WriteLine("ees: request {0} cardFound {1} card {2}", response.requestID,
+            response.cardFound, Encoding.ASCII.GetString(response.fakeCardNumber, 0, (int)Math.Min(response.fakeCardNumberLength, 20)));
+          eesAnswered.Set();
+        };
         terminal.Install(args.Length > 0 ? args[0] : "", args.Length > 1 ? args[1] : "");
 
         SolrotiaMagneticTracks tracks = null;
@@ -93,7 +99,16 @@ namespace SkidataHost
                 Console.WriteLine("button: Ok, Cancel, Yes or No");
               break;
             case "ees":
-              Console.WriteLine(token == null ? "ees: no card token, run token first" : "ees: sent " + terminal.LookUpCard(token));
+              if (token == null)
+              {
+                Console.WriteLine("ees: no card token, run token first");
+                break;
+              }
+              eesAnswered.Reset();
+              bool sent = terminal.LookUpCard(token);
+              Console.WriteLine("ees: sent " + sent);
+              if (sent && !eesAnswered.WaitOne(TimeSpan.FromSeconds(terminal.Config.XmlRespTimeoutSec)))
+                Console.WriteLine("ees: no answer");
               break;
             case "set":
               terminal.SetParameter(new Parameter(words.Length > 1 ? words[1] : "", words.Length > 2 ? words[2] : ""));
