@@ -43,7 +43,7 @@ namespace Solrotia.SkidataTerminal
         return;
 
       StringBuilder sb = new StringBuilder(track2);
-      for (int n = 0; n < 4; n++)
+      for (int n = 0; n < 4 && sep + 1 + n < sb.Length; n++)
         sb[sep + 1 + n] = _expDateOverrideYYMM[n];
       Track2 = sb.ToString();
     }

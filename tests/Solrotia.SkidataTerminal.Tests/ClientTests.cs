@@ -13,7 +13,8 @@ public class ClientTests
   {
     SolrotiaEftXClient client = new SolrotiaEftXClient(new IPEndPoint(IPAddress.Loopback, peer.Port), 3);
     client.DoTrace += (level, format, args) => traces.Add(string.Format(format, args));
-    client.EventMessageReceived += (sender, message) => messages.Add(message.Type);
+    if (messages != null)
+      client.EventMessageReceived += (sender, message) => messages.Add(message.Type);
     return client;
   }
 
@@ -62,6 +63,29 @@ public class ClientTests
       Assert.Equal(SolrotiaEftXClient.CallResult.OK, client.doCall(getStatus()));
 
       Assert.Equal(new[] { "Status" }, messages.ToArray());
+
+      // an XML declaration and a comment before the message
+      answerStatus(peer, "<?xml version=\"1.0\"?>\r\n<!-- SCR -->\r\n", 1);
+      Assert.Equal(SolrotiaEftXClient.CallResult.OK, client.doCall(getStatus()));
+
+      // a message that breaks on its last line, its lines ended by \n alone
+      string broken = LoopbackPeer.Message("Transaction", "1", "Success", "1", "ReCo", "00", "ResponseText", "APPROVED", "Authorized", "1",
+        "TxnType", "0", "AmountPurchase", "1250", "AuthCode", "100001", "TxnRef", "TXN000001").Replace("</TxnRef>", "").Replace("\r\n", "\n");
+      answerStatus(peer, broken, broken.Length);
+      Assert.Equal(SolrotiaEftXClient.CallResult.OK, client.doCall(getStatus()));
+      Assert.Equal(SolrotiaEftXClient.CallResult.OK, client.doCall(getStatus()));
+    }
+  }
+
+  [Fact]
+  public void CallsFinishWithoutAMessageHandler()
+  {
+    using (LoopbackPeer peer = LoopbackPeer.Scr())
+    using (SolrotiaEftXClient client = newClient(peer, null))
+    {
+      answerStatus(peer, "", 1);
+
+      Assert.Equal(SolrotiaEftXClient.CallResult.OK, client.doCall(getStatus()));
     }
   }
 

@@ -66,5 +66,6 @@ public class ReceiptTests
     Assert.Equal("4111111111111111=49121010000000000000", new SolrotiaMagneticTracks(null, "4111111111111111=29121010000000000000", null, null).Track2);
     Assert.Equal("4111111111111111D4912101", new SolrotiaMagneticTracks(null, "4111111111111111D2912101", null, null).Track2);
     Assert.Equal("4111111111111111", new SolrotiaMagneticTracks(null, "4111111111111111", null, "EK").Track2);
+    Assert.Equal("4111111111111111=49", new SolrotiaMagneticTracks(null, "4111111111111111=29", null, null).Track2);
   }
 }

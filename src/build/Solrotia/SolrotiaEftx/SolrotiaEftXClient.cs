@@ -83,7 +83,8 @@ namespace Solrotia.SolrotiaEftX
         {
             lock (pendingCallsListLock)
             {
-                EventMessageReceived(this, eftposResponse);
+                if (EventMessageReceived != null)
+                    EventMessageReceived(this, eftposResponse);
                 foreach (EftposCall call in pendingCallsList)
                 {
                     lock (call)
@@ -108,7 +109,7 @@ namespace Solrotia.SolrotiaEftX
             while (xmlReader.Read())
             {
                 if (xmlReader.NodeType != XmlNodeType.Element)
-                    break;
+                    continue;
 
                 if (xmlReader.Name != "Message")
                 {
@@ -163,7 +164,7 @@ namespace Solrotia.SolrotiaEftX
 
         private int flattenPosInXmlStr (string xmlStr, int lineNum, int linePos, string eolDelim)
         {
-            string [] strLines = xmlStr.Split(eolDelim.ToCharArray());
+            string [] strLines = xmlStr.Split(new string[] { eolDelim }, StringSplitOptions.None);
 
             if (strLines.Length == 1) //eol not found
                 return -1;
