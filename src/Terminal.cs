@@ -80,7 +80,7 @@ namespace Solrotia.SkidataTerminal
     /// <returns>The status, or null when the controller doesn't answer.</returns>
     public SolrotiaEftposResponseStatus GetStatus()
     {
-      return doCall(new EftposCallGetStatus(new SolrotiaEftposRequestGetSatus(SolrotiaEftXClient.getNextId()))) as SolrotiaEftposResponseStatus;
+      return doCall(new EftposCallGetStatus(new SolrotiaEftposRequestGetStatus(SolrotiaEftXClient.getNextId()))) as SolrotiaEftposResponseStatus;
     }
 
     /// <summary>

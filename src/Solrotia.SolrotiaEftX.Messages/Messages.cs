@@ -417,11 +417,11 @@ namespace Solrotia.SolrotiaEftX.Messages
 		public SolrotiaEftposRequestPressButton(string id) : base(id) { }
 	}
 
-	public class SolrotiaEftposRequestGetSatus : SolrotiaEftposRequest
+	public class SolrotiaEftposRequestGetStatus : SolrotiaEftposRequest
 	{
 		public const string MessageType = "GetStatus";
 		public override string Type { get { return MessageType; } }
 		protected override bool toXmlInner(XmlWriter xmlWriter) { return true; }
-		public SolrotiaEftposRequestGetSatus(string id) : base(id) { }
+		public SolrotiaEftposRequestGetStatus(string id) : base(id) { }
 	}
 }

@@ -122,7 +122,7 @@ namespace Solrotia.SolrotiaEftX
                 DoTrace(TraceLevel.Info, "Solrotia.SkidataTerminal Message received: type={0}, id={1}", eftposMessageType, eftposMessageId);
 
                 if (eftposMessageType == "Status"
-                ||  eftposMessageType == SolrotiaEftposRequestGetSatus.MessageType)
+                ||  eftposMessageType == SolrotiaEftposRequestGetStatus.MessageType)
                     eftposResponse = new SolrotiaEftposResponseStatus(eftposMessageId);
                 else if (eftposMessageType == "ClearDisplay")
                     eftposResponse = new SolrotiaEftposResponseClearDisplay(eftposMessageId);

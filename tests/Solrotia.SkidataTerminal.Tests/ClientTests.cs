@@ -20,7 +20,7 @@ public class ClientTests
 
   static EftposCallGetStatus getStatus()
   {
-    return new EftposCallGetStatus(new SolrotiaEftposRequestGetSatus(SolrotiaEftXClient.getNextId()));
+    return new EftposCallGetStatus(new SolrotiaEftposRequestGetStatus(SolrotiaEftXClient.getNextId()));
   }
 
   static void answerStatus(LoopbackPeer peer, string before, int split)
