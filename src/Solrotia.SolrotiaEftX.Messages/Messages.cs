@@ -293,7 +293,7 @@ namespace Solrotia.SolrotiaEftX.Messages
 		public const string MessageType = "ReadCard";
 		string _text1;
 		string _text2;
-		bool _enbleBackLight;
+		bool _enableBackLight;
 		bool _oneSwipeFlag;
 		// card can be removed before transaction has been processed or not
 		bool _finishTransactionFlag;
@@ -311,7 +311,7 @@ namespace Solrotia.SolrotiaEftX.Messages
 		/// <summary>
 		/// Indicates whether the backlight of the pin pad dispaly should be turned on.
 		/// </summary>
-		public bool EnableBackLight { get { return _enbleBackLight; } set { _enbleBackLight = value; } }
+		public bool EnableBackLight { get { return _enableBackLight; } set { _enableBackLight = value; } }
 		/// <summary>
 		/// States if Card Reader is available, activates Card Reader and defines if Card can be removed before transaction has been processed.
 		/// </summary>
@@ -368,7 +368,7 @@ namespace Solrotia.SolrotiaEftX.Messages
 
 		string _displayLine1;
 		string _displayLine2;
-		bool   _enbleBackLight;
+		bool   _enableBackLight;
 		public override string Type { get { return MessageType; } }
 		/// <summary>
 		/// Mandatory. Max 20 characters.
@@ -381,7 +381,7 @@ namespace Solrotia.SolrotiaEftX.Messages
 		/// <summary>
 		/// Indicates whether the backlight of the pin pad display should be turned on.
 		/// </summary>
-		public bool EnableBackLight { get { return _enbleBackLight; } set { _enbleBackLight = value; } }
+		public bool EnableBackLight { get { return _enableBackLight; } set { _enableBackLight = value; } }
 
 		protected override bool toXmlInner(XmlWriter xmlWriter)
 		{
